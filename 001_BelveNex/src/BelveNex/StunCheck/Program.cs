@@ -99,8 +99,8 @@ namespace BelveNex.StunCheck
                 return ExitCodes.Exit(100, null, true);
             }
 
-            TimeSpan retryDelay = TimeSpan.FromMilliseconds(Settings.Default.RetryMilliseconds);
-            TimeSpan timeout = TimeSpan.FromSeconds(Settings.Default.TimeoutSeconds);
+            TimeSpan retryDelay = TimeSpan.FromMilliseconds(retryMs);
+            TimeSpan timeout = TimeSpan.FromSeconds(timeoutSec);
 
             String data = null;
 
@@ -142,9 +142,14 @@ namespace BelveNex.StunCheck
                 stunServers[n] = value;
             }
             // The first server that reports a public endpoint ends the program with 0. An
-            // exception moves on to the next server.
+            // exception moves on to the next server after retryDelay, until timeout has passed.
+            DateTime started = DateTime.UtcNow;
             foreach (var item in stunServers)
             {
+                if (DateTime.UtcNow - started > timeout)
+                {
+                    break;
+                }
                 try
                 {
                     // A new UDP socket on any local address and a system-chosen port is used for
@@ -165,9 +170,10 @@ namespace BelveNex.StunCheck
                 catch (Exception)
                 {
                 }
+                System.Threading.Thread.Sleep(retryDelay);
             }
 
-            // Reached when every server failed or the list was empty.
+            // Reached when every server failed, the timeout passed or the list was empty.
             return 202;
         }
     }
