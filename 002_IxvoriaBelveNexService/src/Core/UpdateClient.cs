@@ -37,17 +37,17 @@ namespace Ixvoria.BelveNex.Core
 				RetrieveRecords();
 				return;
 			}
-			Request("update?username=" + Uri.EscapeDataString(account.Username) + "&password=" + Uri.EscapeDataString(account.Password) +
-				"&records=" + Uri.EscapeDataString(string.Join(",", account.Records)), true);
+			Request("update?", "&records=" + Uri.EscapeDataString(string.Join(",", account.Records)), true);
 		}
 
 		public void RetrieveRecords()
 		{
-			Request("records?username=" + Uri.EscapeDataString(account.Username) + "&password=" + Uri.EscapeDataString(account.Password), false);
+			Request("records?", "", false);
 		}
 
-		private void Request(string query, bool update)
+		private void Request(string path, string parameters, bool update)
 		{
+			string query = path + "username=" + Uri.EscapeDataString(account.Username) + "&password=" + Uri.EscapeDataString(account.Password) + parameters;
 			ThreadPool.QueueUserWorkItem(delegate
 			{
 				string reply;
