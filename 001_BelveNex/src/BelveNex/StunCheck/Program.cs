@@ -142,7 +142,7 @@ namespace BelveNex.StunCheck
                 stunServers[n] = value;
             }
             // The first server that reports a public endpoint ends the program with 0. An
-            // exception moves on to the next server after retryDelay, until timeout has passed.
+            // exception or no answer moves on to the next server after retryDelay, until timeout has passed.
             DateTime started = DateTime.UtcNow;
             foreach (var item in stunServers)
             {
