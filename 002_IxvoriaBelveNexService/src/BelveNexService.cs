@@ -209,12 +209,12 @@ namespace Ixvoria.BelveNex.Service
 
 		private void client_ErrorCodeReceived(object sender, ErrorEventArgs e)
 		{
-			eventLog.WriteEntry("Error code received: " + e.Error, EventLogEntryType.Information);
+			eventLog.WriteEntry("Error code received: " + e.Error, EventLogEntryType.Error);
 		}
 
 		private void client_ErrorTextReceived(object sender, ErrorEventArgs e)
 		{
-			eventLog.WriteEntry(e.Error, EventLogEntryType.Information);
+			eventLog.WriteEntry(e.Error, EventLogEntryType.Error);
 		}
 
 		private void client_RequestTimedOut(object sender, EventArgs e)

@@ -79,12 +79,13 @@ namespace BelveNex.Tests
         }
 
         [Fact]
-        public void StopsTryingServersOnceTheTimeoutHasPassed()
+        public void WaitsTheIntervalAndStopsTryingServersOnceTheTimeoutHasPassed()
         {
             string output;
             var watch = Stopwatch.StartNew();
-            Assert.Equal(202, Run(out output, "-t", "1", "-f", ServerList("127.0.0.2", "127.0.0.3", "127.0.0.4")));
-            Assert.InRange(watch.Elapsed.TotalSeconds, 1, 4);
+            // Each dead server takes about 2 s; the 2 s interval after the first one passes the 1 s timeout.
+            Assert.Equal(202, Run(out output, "-i", "2000", "-t", "1", "-f", ServerList("127.0.0.2", "127.0.0.3", "127.0.0.4")));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 3.5, 6);
         }
 
         [Theory]
