@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Net;
@@ -52,13 +51,6 @@ namespace BelveNex.StunCheck
             // Checked before help, so when both flags are given only the return codes are shown.
             if (showReturnCodes)
             {
-                var codes = new List<int>();
-
-                codes.Add(1);
-                codes.Add(100);
-                codes.Add(2);
-                codes.Add(0);
-
                 Console.WriteLine(ExitCodes.ListExitCodes(null));
 
                 return ExitCodes.Exit(2, null, true);
@@ -101,8 +93,6 @@ namespace BelveNex.StunCheck
 
             TimeSpan retryDelay = TimeSpan.FromMilliseconds(retryMs);
             TimeSpan timeout = TimeSpan.FromSeconds(timeoutSec);
-
-            String data = null;
 
             Collection<String> stunServers = new Collection<String>();
             // Any failure while reading the file falls back to a single default server.
@@ -160,8 +150,7 @@ namespace BelveNex.StunCheck
                         STUN_Result result = STUN_Client.Query(item, 3478, socket);
                         if (result.PublicEndPoint != null)
                         {
-                            data = result.PublicEndPoint.Address.ToString();
-                            Console.WriteLine(data);
+                            Console.WriteLine(result.PublicEndPoint.Address.ToString());
 
                             return 0;
                         }
